@@ -119,6 +119,18 @@ public class BatchDisbursementSummaryDto
     public List<EmployeeDisbursementResultItemDto> Details { get; set; } = new();
 }
 
+/// <summary>
+/// One employee's outcome in a disbursement batch, as the payroll screen's log prints it.
+/// </summary>
+public class EmployeeDisbursementResultItemDto
+{
+    public string EmployeeName { get; set; } = "";
+    public decimal Amount { get; set; }
+    public decimal TransferFee { get; set; }
+    public string Status { get; set; } = "";
+    public string Message { get; set; } = "";
+}
+
 public class CreatePayrollScheduleDto
 {
     public int? CompanyId { get; set; }
