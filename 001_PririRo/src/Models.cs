@@ -7,24 +7,6 @@ namespace PririRo
     // DTOs of the main window and the notification poll. No WPF here: the stub API and the
     // tests compile this file too.
 
-    public class CompanyProfileDto
-    {
-        public int Id { get; set; }
-        public string Name { get; set; } = "";
-        public string RegistrationNumber { get; set; } = "";
-        public string TaxNumber { get; set; } = "";
-        public string ContactPerson { get; set; } = "";
-        public string ContactPhone { get; set; } = "";
-        public string ContactEmail { get; set; } = "";
-        public string Address { get; set; } = "";
-        public string Currency { get; set; } = "";
-        public string Country { get; set; } = "";
-        public string? LogoDataUrl { get; set; }
-        public string VirtualAccountNumber { get; set; } = "";
-        public string VirtualAccountBank { get; set; } = "";
-        public decimal WalletBalance { get; set; }
-    }
-
     public class CompanyProfileUpdateDto
     {
         public int Id { get; set; }
@@ -37,6 +19,17 @@ namespace PririRo
         public string Address { get; set; } = "";
         public string Currency { get; set; } = "";
         public string Country { get; set; } = "";
+    }
+
+    /// <summary>
+    /// The saved profile: the editable fields plus the logo and the virtual account.
+    /// </summary>
+    public class CompanyProfileDto : CompanyProfileUpdateDto
+    {
+        public string? LogoDataUrl { get; set; }
+        public string VirtualAccountNumber { get; set; } = "";
+        public string VirtualAccountBank { get; set; } = "";
+        public decimal WalletBalance { get; set; }
     }
 
     public class CompanyLogoResponse

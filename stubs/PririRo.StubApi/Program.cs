@@ -546,7 +546,7 @@ app.MapPost("/api/providus/test-transfer", (TransferRequest req) =>
 {
     if (provider.Mode != "Test") return Fail(400, "Test transfers are only allowed in Test mode.");
     if (!provider.TestActivated) return Fail(400, "Activate the Test account before sending transfers.");
-    if (!decimal.TryParse(req.Amount, NumberStyles.Number, CultureInfo.InvariantCulture, out var amount) || amount <= 0)
+    if (!decimal.TryParse(req.Amount, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var amount) || amount <= 0)
         return Fail(400, "Amount must be a positive number.");
     var bank = data.Banks.FirstOrDefault(b => b.BankCode == req.BankCode);
     if (bank == null) return Fail(400, "Unknown bank code.");
