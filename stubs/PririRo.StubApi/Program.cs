@@ -276,7 +276,7 @@ app.MapPost("/api/employees", (EmployeeDto req) =>
 {
     var error = CheckEmployee(req, 0);
     if (error != null) return Fail(400, error);
-    var employee = new EmployeeDto { Id = data.Employees.Select(e => e.Id).DefaultIfEmpty().Max() + 1 };
+    var employee = new EmployeeDto { Id = NextId(data.Employees.Select(e => e.Id)) };
     CopyEmployee(req, employee);
     data.Employees.Add(employee);
     return Results.Ok(employee);
@@ -310,7 +310,7 @@ app.MapGet("/api/payment-structures", () => Results.Ok(data.PaymentStructures));
 app.MapPost("/api/payment-structures", (PaymentStructureDto req) =>
 {
     if (string.IsNullOrWhiteSpace(req.GradeName)) return Fail(400, "Grade name is required.");
-    req.Id = data.PaymentStructures.Select(s => s.Id).DefaultIfEmpty().Max() + 1;
+    req.Id = NextId(data.PaymentStructures.Select(s => s.Id));
     req.GradeName = req.GradeName.Trim();
     data.PaymentStructures.Add(req);
     return Results.Ok(req);
@@ -392,11 +392,12 @@ PayrollLineDto ComputeLine(EmployeeDto employee)
 
 PayrollRunSummaryDto Summary(StoredRun run) => new PayrollRunSummaryDto { Id = run.Id, PeriodId = run.PeriodId, Status = run.Status };
 
-Transaction Record(string type, string direction, string reference, string name, string bank, string account, decimal amount, decimal fee, string narration, bool ok, string failCode)
+Transaction Record(string type, string direction, string reference, string name, string bank, string account, decimal amount, decimal fee, string narration, string responseCode)
 {
+    bool ok = responseCode == "00";
     var transaction = new Transaction
     {
-        Id = data.History.Select(t => t.Id).DefaultIfEmpty().Max() + 1,
+        Id = NextId(data.History.Select(t => t.Id)),
         TransactionType = type,
         Direction = direction,
         TransactionReference = reference,
@@ -408,7 +409,7 @@ Transaction Record(string type, string direction, string reference, string name,
         Fee = fee,
         Narration = narration,
         TimestampUtc = DateTime.UtcNow,
-        ResponseCode = ok ? "00" : failCode,
+        ResponseCode = responseCode,
         Status = ok ? "Successful" : "Failed"
     };
     if (ok) wallet.WalletBalance -= amount + fee;
@@ -456,10 +457,11 @@ app.MapPost("/api/payroll/runs/{id:int}/disburse", (int id, DisburseRequest req)
     summary.Reference = $"PAYRUN-{run.Id}-B{summary.BatchId}";
     foreach (var line in run.Lines.Where(l => selected.Contains(l.EmployeeId) && l.PaymentStatus != "Paid"))
     {
-        string? failure = BankCode(line.BankName) == null ? "Bank has no NIP code."
-            : wallet.WalletBalance < line.TotalOutflow ? "Insufficient wallet balance." : null;
+        var (failure, responseCode) = BankCode(line.BankName) == null ? ("Bank has no NIP code.", "07")
+            : wallet.WalletBalance < line.TotalOutflow ? ("Insufficient wallet balance.", "51")
+            : ((string?)null, "00");
         Record("PAYROLL_DISBURSEMENT", "OUTFLOW", $"{summary.Reference}-E{line.EmployeeId}", line.EmployeeName, line.BankName, line.BankAccountNumber,
-            line.NetPay, line.TransferFee, $"Salary {period?.Name}", failure == null, failure == "Insufficient wallet balance." ? "51" : "07");
+            line.NetPay, line.TransferFee, $"Salary {period?.Name}", responseCode);
         line.PaymentStatus = failure == null ? "Paid" : "Failed";
         if (failure == null)
         {
@@ -557,7 +559,7 @@ app.MapPost("/api/providus/test-transfer", (TransferRequest req) =>
     decimal fee = PayrollLineDto.GetTransferFee(bank.BankName, amount);
     bool funded = wallet.WalletBalance >= amount + fee;
     var transaction = Record("NIP_TRANSFER", "OUTFLOW", req.TransactionReference, req.ReceiverName ?? "", bank.BankName, req.ReceiverAccountNumber,
-        amount, fee, req.Narration ?? "", funded, "51");
+        amount, fee, req.Narration ?? "", funded ? "00" : "51");
     return Results.Ok(new
     {
         transactionReference = transaction.TransactionReference, sessionId = transaction.SessionId, responseCode = transaction.ResponseCode,
@@ -726,6 +728,8 @@ app.Run();
 static IResult Fail(int status, string message) => Results.Json(new { message }, statusCode: status);
 
 static string NewToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
+
+static int NextId(IEnumerable<int> ids) => ids.DefaultIfEmpty().Max() + 1;
 
 static decimal Money(decimal value) => Math.Round(value, 2, MidpointRounding.AwayFromZero);
 
