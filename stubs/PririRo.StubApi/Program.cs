@@ -865,9 +865,12 @@ class Ticket
     public DateTime? ResolvedAtUtc { get; set; }
     public List<TicketMessage> Messages { get; set; } = new();
 
+    // Message ids are numbered across all tickets, as a database would, so no two messages share one.
+    static int lastMessageId;
+
     public void AddMessage(string role, string name, string text) => Messages.Add(new TicketMessage
     {
-        Id = Messages.Count + 1, TicketId = Id, SenderRole = role, SenderName = name, MessageText = text, SentAtUtc = DateTime.UtcNow
+        Id = Interlocked.Increment(ref lastMessageId), TicketId = Id, SenderRole = role, SenderName = name, MessageText = text, SentAtUtc = DateTime.UtcNow
     });
 }
 
