@@ -580,6 +580,9 @@ app.MapGet("/api/providus/history", () => Results.Ok(data.History.AsEnumerable()
 // ---------------------------------------------------------------- support desk
 Ticket? FindTicket(int id) => tickets.FirstOrDefault(t => t.Id == id);
 
+// Message ids are numbered across all tickets, as a database would, so no two messages share one.
+int NextMessageId() => NextId(tickets.SelectMany(t => t.Messages).Select(m => m.Id));
+
 app.MapGet("/api/platform/support/tickets", (int? companyId) =>
     companyId != null && companyId != company.Id ? Fail(403, "That company is not yours.") : Results.Ok(tickets.AsEnumerable().Reverse()));
 
@@ -596,7 +599,7 @@ app.MapPost("/api/platform/support/tickets", (HttpContext ctx, NewTicketRequest 
         Category = string.IsNullOrWhiteSpace(req.Category) ? "General" : req.Category, Priority = string.IsNullOrWhiteSpace(req.Priority) ? "Normal" : req.Priority,
         Status = "Open", CreatedBy = user.Username, CreatedAtUtc = DateTime.UtcNow
     };
-    ticket.AddMessage("TenantAdmin", user.Username, req.InitialMessage.Trim());
+    ticket.AddMessage(NextMessageId(), "TenantAdmin", user.Username, req.InitialMessage.Trim());
     tickets.Add(ticket);
     return Results.Ok(ticket);
 });
@@ -606,7 +609,7 @@ app.MapPost("/api/platform/support/tickets/{id:int}/reply", (int id, ReplyReques
     var ticket = FindTicket(id);
     if (ticket == null) return Fail(404, "Ticket not found.");
     if (string.IsNullOrWhiteSpace(req.Message) || string.IsNullOrWhiteSpace(req.SenderRole)) return Fail(400, "Sender role and message are required.");
-    ticket.AddMessage(req.SenderRole, req.SenderName ?? "", req.Message.Trim());
+    ticket.AddMessage(NextMessageId(), req.SenderRole, req.SenderName ?? "", req.Message.Trim());
     return Results.Ok(ticket);
 });
 
@@ -865,12 +868,9 @@ class Ticket
     public DateTime? ResolvedAtUtc { get; set; }
     public List<TicketMessage> Messages { get; set; } = new();
 
-    // Message ids are numbered across all tickets, as a database would, so no two messages share one.
-    static int lastMessageId;
-
-    public void AddMessage(string role, string name, string text) => Messages.Add(new TicketMessage
+    public void AddMessage(int id, string role, string name, string text) => Messages.Add(new TicketMessage
     {
-        Id = Interlocked.Increment(ref lastMessageId), TicketId = Id, SenderRole = role, SenderName = name, MessageText = text, SentAtUtc = DateTime.UtcNow
+        Id = id, TicketId = Id, SenderRole = role, SenderName = name, MessageText = text, SentAtUtc = DateTime.UtcNow
     });
 }
 
