@@ -161,10 +161,12 @@ namespace PririRo
         public int Id { get; set; }
         public string SenderRole { get; set; } = "";
 
+        public bool IsFromSupportStaff => IsSupportStaffRole(SenderRole);
+
         /// <summary>
-        /// The rule the support desk uses: a role containing "Admin" in any case is support staff,
-        /// except the employer's own "TenantAdmin".
+        /// The rule this poll and the support desk share: a role containing "Admin" in any case is
+        /// support staff, except the employer's own "TenantAdmin".
         /// </summary>
-        public bool IsFromSupportStaff => SenderRole.IndexOf("Admin", StringComparison.OrdinalIgnoreCase) >= 0 && SenderRole != "TenantAdmin";
+        public static bool IsSupportStaffRole(string senderRole) => senderRole.IndexOf("Admin", StringComparison.OrdinalIgnoreCase) >= 0 && senderRole != "TenantAdmin";
     }
 }

@@ -145,7 +145,7 @@ namespace PririRo.Tools
                         // except the exact value "TenantAdmin", which this control sends for its
                         // own replies. For example, "SuperAdmin" is staff, while "TenantAdmin" is
                         // the employer and "tenantadmin" is staff.
-                        var isFactoryAdmin = m.SenderRole.IndexOf("Admin", StringComparison.OrdinalIgnoreCase) >= 0 && m.SenderRole != "TenantAdmin";
+                        var isFactoryAdmin = SupportMessageSummaryDto.IsSupportStaffRole(m.SenderRole);
                         return new ChatMessageViewModel
                         {
                             Id = m.Id,
