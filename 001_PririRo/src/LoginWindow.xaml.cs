@@ -136,16 +136,16 @@ namespace PririRo
 
         private void CompleteSuccessfulLogin(LoginResponseDto result)
         {
-            AppConfig.AuthUser = result.Username;
-            AppConfig.AuthToken = result.Token;
-            // CompanyId must be present and positive. A null or zero-or-negative id throws, and
-            // the caller's catch shows it in a message box and re-enables its button. No main
-            // window is opened in that case.
+            // CompanyId must be present and positive. A null or zero-or-negative id throws before
+            // any sign-in state is stored, and the caller's catch shows it in a message box and
+            // re-enables its button. No main window is opened in that case.
             if (result.CompanyId == null || result.CompanyId <= 0)
             {
                 throw new InvalidOperationException("The authenticated account is not assigned to a company.");
             }
 
+            AppConfig.AuthUser = result.Username;
+            AppConfig.AuthToken = result.Token;
             AppConfig.CompanyId = result.CompanyId.Value;
 
             // CompanyId is assigned above, before these client calls run.

@@ -22,6 +22,8 @@ namespace PririRo
         private CompanyProfileDto? _currentProfile;
         private bool _isTwoFactorEnabled = false;
         private int? _editingEmployeeId = null;
+        private EmployeeDto? _editingEmployee;
+        private Action? _navigateToSupport;
         private readonly List<PririRo.Contracts.IToolPlugin> _loadedPlugins = new List<PririRo.Contracts.IToolPlugin>();
         private List<PaymentStructureDto> _gradesList = new List<PaymentStructureDto>();
 
@@ -61,8 +63,8 @@ namespace PririRo
             await SyncAndLoadPlugins(throwOnError: false);
             InitializeUpdateTimer();
 
-            // Register support navigation handler
-            NotificationService.Instance.OnNavigateToSupport += () =>
+            // Register support navigation handler; Window_Closed removes it again.
+            _navigateToSupport = () =>
             {
                 // The first loaded plugin whose name contains "Support" or "Help" wins. If none is
                 // loaded, the event does nothing.
@@ -72,7 +74,18 @@ namespace PririRo
                     lstPlugins.SelectedItem = supportPlugin;
                 }
             };
+            NotificationService.Instance.OnNavigateToSupport += _navigateToSupport;
             NotificationService.Instance.Start();
+        }
+
+        private void Window_Closed(object? sender, EventArgs e)
+        {
+            // A closed window stops its update checks and the support poll, and drops its handler,
+            // so nothing keeps calling the API or holding the window after logout. The next
+            // main window starts both again.
+            _updateTimer?.Stop();
+            NotificationService.Instance.OnNavigateToSupport -= _navigateToSupport;
+            NotificationService.Instance.Stop();
         }
 
         private void InitializeUpdateTimer()
@@ -971,6 +984,9 @@ namespace PririRo
                 // A non-null id switches the save button into update mode until ResetStaffForm
                 // sets it back to null.
                 _editingEmployeeId = emp.Id;
+                // Kept so that an update sends back the hire date and employment type the form
+                // does not show.
+                _editingEmployee = emp;
 
                 // Update UI headers & badges
                 txtStaffFormTitle.Text = "Edit Employee: " + emp.FirstName + " " + emp.LastName;
@@ -1106,7 +1122,10 @@ namespace PririRo
                     if (cmbGradeSelector.SelectedIndex < 0) cmbGradeSelector.SelectedIndex = 0;
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Failed to load departments, employees and grades:\n" + ex.Message, "API Error", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
         }
 
         private void CmbEmpJobTitle_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -1200,7 +1219,7 @@ namespace PririRo
                 if (_editingEmployeeId != null)
                 {
                     // UPDATE EXISTING EMPLOYEE
-                    var upd = new { Id = _editingEmployeeId.Value, CompanyId = AppConfig.CompanyId, DepartmentId = deptId.Value, EmployeeNumber = number, FirstName = first, MiddleName = middle, LastName = last, Email = email, Phone = phone, JobTitle = gradeName, DateOfHire = DateTime.Today, EmploymentType = 0, BaseSalary = salary, BankName = !string.IsNullOrWhiteSpace(bankName) ? bankName : "Access Bank", BankAccountNumber = txtEmpAccount.Text.Trim() };
+                    var upd = new { Id = _editingEmployeeId.Value, CompanyId = AppConfig.CompanyId, DepartmentId = deptId.Value, EmployeeNumber = number, FirstName = first, MiddleName = middle, LastName = last, Email = email, Phone = phone, JobTitle = gradeName, DateOfHire = _editingEmployee!.DateOfHire, EmploymentType = _editingEmployee.EmploymentType, BaseSalary = salary, BankName = !string.IsNullOrWhiteSpace(bankName) ? bankName : "Access Bank", BankAccountNumber = txtEmpAccount.Text.Trim() };
                     await ApiClient.PutAsync<object>($"api/employees/{_editingEmployeeId.Value}", upd);
 
                     MessageBox.Show($"Employee '{first} {last}' details updated successfully!", "Employee Updated", MessageBoxButton.OK, MessageBoxImage.Information);

@@ -109,6 +109,8 @@ namespace PririRo
         public string Email { get; set; } = "";
         public string Phone { get; set; } = "";
         public string JobTitle { get; set; } = "";
+        public DateTime DateOfHire { get; set; }
+        public int EmploymentType { get; set; }
         public decimal BaseSalary { get; set; }
         public string BankName { get; set; } = "";
         public string BankAccountNumber { get; set; } = "";
@@ -165,8 +167,8 @@ namespace PririRo
 
         /// <summary>
         /// The rule this poll and the support desk share: a role containing "Admin" in any case is
-        /// support staff, except the employer's own "TenantAdmin".
+        /// support staff, except the employer's own "TenantAdmin". A missing role is not.
         /// </summary>
-        public static bool IsSupportStaffRole(string senderRole) => senderRole.IndexOf("Admin", StringComparison.OrdinalIgnoreCase) >= 0 && senderRole != "TenantAdmin";
+        public static bool IsSupportStaffRole(string? senderRole) => senderRole?.IndexOf("Admin", StringComparison.OrdinalIgnoreCase) >= 0 && senderRole != "TenantAdmin";
     }
 }

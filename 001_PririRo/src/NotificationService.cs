@@ -29,7 +29,7 @@ namespace PririRo
         }
 
         /// <summary>
-        /// Starts polling once; later calls do nothing.
+        /// Starts polling once; later calls do nothing until Stop.
         /// </summary>
         public void Start()
         {
@@ -42,6 +42,16 @@ namespace PririRo
             _pollTimer.Tick += async (s, ev) => await PollAsync();
             _pollTimer.Start();
             _ = PollAsync();
+        }
+
+        /// <summary>
+        /// Stops polling and forgets the replies seen, so the next Start records afresh.
+        /// </summary>
+        public void Stop()
+        {
+            _pollTimer?.Stop();
+            _pollTimer = null;
+            _seenStaffMessageIds = null;
         }
 
         private async Task PollAsync()

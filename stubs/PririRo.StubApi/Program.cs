@@ -260,6 +260,8 @@ void CopyEmployee(EmployeeDto from, EmployeeDto to)
     to.Email = (from.Email ?? "").Trim();
     to.Phone = (from.Phone ?? "").Trim();
     to.JobTitle = (from.JobTitle ?? "").Trim();
+    to.DateOfHire = from.DateOfHire;
+    to.EmploymentType = from.EmploymentType;
     to.BaseSalary = from.BaseSalary;
     to.BankName = string.IsNullOrWhiteSpace(from.BankName) ? "Access Bank" : from.BankName.Trim();
     to.BankAccountNumber = (from.BankAccountNumber ?? "").Trim();

@@ -37,6 +37,7 @@ namespace PririRo.Tests
             Assert.True(new SupportMessageSummaryDto { SenderRole = "tenantadmin" }.IsFromSupportStaff);
             Assert.False(new SupportMessageSummaryDto { SenderRole = "TenantAdmin" }.IsFromSupportStaff);
             Assert.False(new SupportMessageSummaryDto { SenderRole = "Employer" }.IsFromSupportStaff);
+            Assert.False(SupportMessageSummaryDto.IsSupportStaffRole(null));
         }
 
         [Fact]
