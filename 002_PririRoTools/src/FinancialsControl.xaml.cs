@@ -46,8 +46,9 @@ public partial class FinancialsControl : UserControl
             // pending or after it fails.
             dgFinancials.ItemsSource = null;
             var items = new List<FinancialItem>();
+            bool loadingExpenses = _showingExpenses;
 
-            if (_showingExpenses)
+            if (loadingExpenses)
             {
                 var expenses = await ApiClient.GetAsync<List<ExpenseDto>>("api/expenses");
                 // A null response leaves an empty list and shows an empty grid, not an error.
@@ -74,14 +75,16 @@ public partial class FinancialsControl : UserControl
                     {
                         Id = x.Id,
                         EmployeeId = x.EmployeeId,
-                        Detail = $"Active Loan (Principal: {x.Principal:N2}, Monthly: {x.MonthlyDeduction:N2})",
+                        Detail = $"{(x.IsActive ? "Active" : "Closed")} Loan (Principal: {x.Principal:N2}, Monthly: {x.MonthlyDeduction:N2})",
                         Amount = x.Balance,
                         Status = x.IsActive ? "Active" : "Closed"
                     }));
                 }
             }
 
-            dgFinancials.ItemsSource = items;
+            // A fetch that finishes after the user switched to the other mode is dropped, so its
+            // rows never show under the other mode's buttons.
+            if (loadingExpenses == _showingExpenses) dgFinancials.ItemsSource = items;
         }
         catch (Exception ex)
         {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -191,7 +192,10 @@ public partial class PaymentSandboxControl : UserControl
             Clipboard.SetText(lblAccountNo.Text);
             MessageBox.Show($"Dedicated Virtual Account Number ({lblAccountNo.Text}) copied to clipboard!\n\nUse this number to test incoming bank transfers.", "Account Copied", MessageBoxButton.OK, MessageBoxImage.Information);
         }
-        catch { }
+        catch (Exception ex)
+        {
+            MessageBox.Show("Could not copy the account number:\n" + ex.Message, "Copy Failed", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 
     private async void BtnRefresh_Click(object sender, RoutedEventArgs e)
@@ -258,8 +262,8 @@ public partial class PaymentSandboxControl : UserControl
 
     private async void BtnExecuteTestTransfer_Click(object sender, RoutedEventArgs e)
     {
-        // The amount is parsed with the current culture; "1500" is sent as "1500.00" because of
-        // the F2 format.
+        // The amount is parsed with the current culture and sent with a dot whatever the culture;
+        // "1500" is sent as "1500.00" because of the F2 format.
         if (!decimal.TryParse(txtTransferAmount.Text.Trim(), out decimal amount) || amount <= 0)
         {
             MessageBox.Show("Please enter a valid transfer amount.", "Validation Error", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -289,7 +293,7 @@ public partial class PaymentSandboxControl : UserControl
             var request = new
             {
                 receiverName = txtTransferAccName.Text.Trim(),
-                amount = amount.ToString("F2"),
+                amount = amount.ToString("F2", CultureInfo.InvariantCulture),
                 currency = "NGN",
                 narration = txtTransferNarration.Text.Trim(),
                 senderName = lblAccountName.Text,
@@ -320,9 +324,9 @@ public partial class PaymentSandboxControl : UserControl
         }
         finally
         {
-            // Re-enables the button even in live mode, where the environment load had disabled it;
-            // it stays enabled until the next environment reload.
-            btnExecuteTestTransfer.IsEnabled = true;
+            // The environment reload enables the button only in Test mode with transfers allowed,
+            // so a switch to live mode during the transfer keeps it disabled.
+            await LoadProviderEnvironmentAsync();
         }
     }
 

@@ -129,14 +129,15 @@ namespace PririRo.Tools
 
         /// <summary>
         /// Fetches the ticket again by id, because the list entries are not relied on for messages.
-        /// A null response or null Messages leaves the current chat as it is. Any exception is
-        /// swallowed, so a failed refresh is silent.
+        /// A null response or null Messages leaves the current chat as it is. A failure clears the
+        /// chat and is shown. A response for a ticket no longer selected is dropped.
         /// </summary>
         private async Task RefreshTicketMessagesAsync(int ticketId)
         {
             try
             {
                 var detail = await ApiClient.GetAsync<SupportTicketDto>($"api/platform/support/tickets/{ticketId}");
+                if (_selectedTicket?.Id != ticketId) return;
                 if (detail != null && detail.Messages != null)
                 {
                     var viewModels = detail.Messages.Select(m => 
@@ -166,8 +167,11 @@ namespace PririRo.Tools
                     scrollMessages.ScrollToBottom();
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                if (_selectedTicket?.Id != ticketId) return;
+                icChatMessages.ItemsSource = null;
+                MessageBox.Show($"Failed to load ticket messages:\n{ex.Message}", "Support Desk Error", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
 
@@ -216,11 +220,10 @@ namespace PririRo.Tools
 
         private void TxtReplyMessage_KeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Enter)
+            // Enter sends only while the button is enabled, so pressing it again while a send is in
+            // flight does not post the same text twice.
+            if (e.Key == Key.Enter && btnSendReply.IsEnabled)
             {
-                // Enter is not marked handled and the button is not disabled until the handler
-                // runs. Repeated Enter presses while a send is in flight can therefore start more
-                // than one post.
                 BtnSendReply_Click(sender, e);
             }
         }
@@ -361,9 +364,10 @@ namespace PririRo.Tools
                                          $"========================================\n";
 
                 // The header is reloaded so a resynced wallet balance shows. This runs before the
-                // dialog, which is titled "Success" and is shown even when Success is false.
+                // dialog, whose title and icon follow the result's Success flag.
                 await LoadAccountSummaryAsync();
-                MessageBox.Show(result?.SummaryMessage ?? "Account auto-repair completed successfully!", "Auto-Repair Success", MessageBoxButton.OK, MessageBoxImage.Information);
+                bool repaired = result != null && result.Success;
+                MessageBox.Show(result?.SummaryMessage ?? "No repair result was returned.", repaired ? "Auto-Repair Success" : "Auto-Repair Incomplete", MessageBoxButton.OK, repaired ? MessageBoxImage.Information : MessageBoxImage.Warning);
             }
             catch (Exception ex)
             {
@@ -405,9 +409,13 @@ namespace PririRo.Tools
                 };
 
                 var response = await ApiClient.PostAsync<EmailAuditReportResponseDto>("api/platform/reports/email-audit", payload);
+                // A report the server did not send is reported as a failure below.
+                if (response == null || !response.Sent)
+                {
+                    throw new InvalidOperationException(response?.Message ?? "The server returned no dispatch confirmation.");
+                }
 
-                // Each value comes from the server response, not the form. A null response prints
-                // empty fields while still reporting success below.
+                // Each value comes from the server response, not the form.
                 txtAuditLog.Text += $"[REPORT DISPATCHED]\nRecipient: {response?.Recipient}\nSent At (UTC): {response?.SentAtUtc:yyyy-MM-dd HH:mm:ss}\n\n" +
                                     $"================================================================================\n" +
                                     $"{response?.ReportContentPreview}\n";
