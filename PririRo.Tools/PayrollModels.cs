@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace PririRo.Tools;
@@ -62,7 +63,7 @@ public class PayrollLineDto
     public static bool IsProvidusBank(string bankName)
     {
         if (string.IsNullOrWhiteSpace(bankName)) return false;
-        return bankName.IndexOf("Providus", System.StringComparison.OrdinalIgnoreCase) >= 0;
+        return bankName.IndexOf("Providus", StringComparison.OrdinalIgnoreCase) >= 0;
     }
 
     /// <summary>
@@ -137,7 +138,7 @@ public class CreatePayrollScheduleDto
     public int? PayrollRunId { get; set; }
     public int? PeriodId { get; set; }
     public string ScheduleName { get; set; } = "";
-    public System.DateTime ScheduledDateUtc { get; set; }
+    public DateTime ScheduledDateUtc { get; set; }
     public string PaymentMode { get; set; } = "FULL_BATCH";
     public List<int> SelectedStaffIds { get; set; } = new();
     public decimal TargetAmount { get; set; }
@@ -152,7 +153,7 @@ public class PayrollScheduleDto
     public int? PayrollRunId { get; set; }
     public int? PeriodId { get; set; }
     public string ScheduleName { get; set; } = "";
-    public System.DateTime ScheduledDateUtc { get; set; }
+    public DateTime ScheduledDateUtc { get; set; }
     public string PaymentMode { get; set; } = "";
     /// <summary>
     /// Unlike the create request's list, staff ids are held here as a single string.
@@ -162,9 +163,9 @@ public class PayrollScheduleDto
     public int StaffCount { get; set; }
     public string Narration { get; set; } = "";
     public string Status { get; set; } = "";
-    public System.DateTime? ExecutedAtUtc { get; set; }
+    public DateTime? ExecutedAtUtc { get; set; }
     public string CreatedBy { get; set; } = "";
-    public System.DateTime CreatedAtUtc { get; set; }
+    public DateTime CreatedAtUtc { get; set; }
 }
 
 public class ExecuteScheduleResultDto
@@ -174,7 +175,7 @@ public class ExecuteScheduleResultDto
     public int DisbursedCount { get; set; }
     public decimal TotalDisbursed { get; set; }
     public string Message { get; set; } = "";
-    public System.DateTime ExecutedAtUtc { get; set; }
+    public DateTime ExecutedAtUtc { get; set; }
 }
 
 public class TenantVirtualAccountDto

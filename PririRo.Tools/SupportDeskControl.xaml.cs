@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using PririRo.Contracts;
 
 namespace PririRo.Tools
 {
@@ -297,8 +298,8 @@ namespace PririRo.Tools
                 // The full report is echoed as indented JSON before the summary. Serializing a
                 // null report writes "null", and the summary lines use ?. so they print empty
                 // values rather than throwing.
-                var options = new System.Text.Json.JsonSerializerOptions { WriteIndented = true };
-                var rawJson = System.Text.Json.JsonSerializer.Serialize(report, options);
+                var options = new JsonSerializerOptions { WriteIndented = true };
+                var rawJson = JsonSerializer.Serialize(report, options);
                 
                 txtDiagnosticLog.Text += $"[DIAGNOSTIC REPORT RECEIVED]\n{rawJson}\n\n" +
                                          $"========================================\n" +
@@ -352,8 +353,8 @@ namespace PririRo.Tools
             {
                 var result = await ApiClient.PostAsync<TenantRepairResultDto>($"api/platform/diagnostics/repair/{_currentCompanyId}", new { });
                 
-                var options = new System.Text.Json.JsonSerializerOptions { WriteIndented = true };
-                var rawJson = System.Text.Json.JsonSerializer.Serialize(result, options);
+                var options = new JsonSerializerOptions { WriteIndented = true };
+                var rawJson = JsonSerializer.Serialize(result, options);
                 
                 txtDiagnosticLog.Text += $"[REPAIR COMPLETED]\n{rawJson}\n\n" +
                                          $"========================================\n" +
@@ -512,7 +513,7 @@ namespace PririRo.Tools
         public string ReportContentPreview { get; set; } = "";
     }
 
-    public class SupportDeskPlugin : PririRo.Contracts.IToolPlugin
+    public class SupportDeskPlugin : IToolPlugin
     {
         public string Name => "💬 Help & Live Support Desk";
         public string Description => "Direct 2-way live chat with QuadeRen Factory SuperAdmin, automated payroll health diagnostics, and settlement audit reports.";

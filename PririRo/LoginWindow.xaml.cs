@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text;
@@ -105,7 +106,7 @@ namespace PririRo
                     string errorMsg = "Invalid username or password.";
                     // The response body is read only for 403. Any other non-success status shows
                     // the generic invalid-credentials text.
-                    if (response.StatusCode == System.Net.HttpStatusCode.Forbidden)
+                    if (response.StatusCode == HttpStatusCode.Forbidden)
                     {
                         string errorJson = await response.Content.ReadAsStringAsync();
                         // A body that is not valid JSON, or has no message, leaves the generic

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -12,6 +13,7 @@ using System.Text.Json;
 using System.Reflection;
 using System.IO;
 using System.Security.Cryptography;
+using PririRo.Contracts;
 
 namespace PririRo
 {
@@ -24,7 +26,7 @@ namespace PririRo
         private int? _editingEmployeeId = null;
         private EmployeeDto? _editingEmployee;
         private Action? _navigateToSupport;
-        private readonly List<PririRo.Contracts.IToolPlugin> _loadedPlugins = new List<PririRo.Contracts.IToolPlugin>();
+        private readonly List<IToolPlugin> _loadedPlugins = new List<IToolPlugin>();
         private List<PaymentStructureDto> _gradesList = new List<PaymentStructureDto>();
 
         public MainWindow()
@@ -386,11 +388,11 @@ namespace PririRo
                 var base64 = dataUrl[(dataUrl.IndexOf(',') + 1)..];
                 var bytes = Convert.FromBase64String(base64);
                 using var stream = new MemoryStream(bytes);
-                var image = new System.Windows.Media.Imaging.BitmapImage();
+                var image = new BitmapImage();
                 image.BeginInit();
                 // OnLoad reads the whole image during EndInit, so the image stays valid after the
                 // using block disposes the stream. Freeze makes it read-only and shareable.
-                image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+                image.CacheOption = BitmapCacheOption.OnLoad;
                 image.StreamSource = stream;
                 image.EndInit();
                 image.Freeze();
@@ -904,9 +906,9 @@ namespace PririRo
                     // Every concrete IToolPlugin type in the assembly is created, so one DLL can
                     // add several tools. Each type needs a public parameterless constructor for
                     // Activator to create it.
-                    foreach (var type in assembly.GetTypes().Where(t => typeof(PririRo.Contracts.IToolPlugin).IsAssignableFrom(t) && !t.IsInterface && !t.IsAbstract))
+                    foreach (var type in assembly.GetTypes().Where(t => typeof(IToolPlugin).IsAssignableFrom(t) && !t.IsInterface && !t.IsAbstract))
                     {
-                        if (Activator.CreateInstance(type) is PririRo.Contracts.IToolPlugin plugin)
+                        if (Activator.CreateInstance(type) is IToolPlugin plugin)
                         {
                             _loadedPlugins.Add(plugin);
                         }
@@ -941,7 +943,7 @@ namespace PririRo
 
         private void LstPlugins_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (lstPlugins.SelectedItem is PririRo.Contracts.IToolPlugin selectedPlugin)
+            if (lstPlugins.SelectedItem is IToolPlugin selectedPlugin)
             {
                 txtPluginName.Text = selectedPlugin.Name;
                 txtPluginDesc.Text = selectedPlugin.Description + " (v" + selectedPlugin.Version + ")";
