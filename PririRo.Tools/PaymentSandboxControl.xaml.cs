@@ -79,7 +79,7 @@ public partial class PaymentSandboxControl : UserControl
         if (_loadingProviderEnvironment || !IsLoaded) return;
         var selected = cmbProviderMode.SelectedItem as ComboBoxItem;
         // Tag values are "Test" and "Live"; with no selection the request falls back to Test.
-        string mode = selected == null ? "Test" : Convert.ToString(selected.Tag);
+        string? mode = selected == null ? "Test" : Convert.ToString(selected.Tag);
         if (mode == "Live" && MessageBox.Show("Switch this company to LIVE Providus mode? Real transfers remain blocked until the live account is activated and ProvidusLiveEnableTransfers is true.", "Switch to live mode", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
         {
             // Declining the prompt leaves the ComboBox on Live; reloading from the server restores
@@ -107,7 +107,7 @@ public partial class PaymentSandboxControl : UserControl
     private async void BtnActivateProvider_Click(object sender, RoutedEventArgs e)
     {
         var selected = cmbProviderMode.SelectedItem as ComboBoxItem;
-        string mode = selected == null ? "Test" : Convert.ToString(selected.Tag);
+        string? mode = selected == null ? "Test" : Convert.ToString(selected.Tag);
         btnActivateProvider.IsEnabled = false;
         try
         {
@@ -146,7 +146,7 @@ public partial class PaymentSandboxControl : UserControl
                 lblBankName.Text = data.VirtualAccountBank ?? "Providus Bank";
                 // A blank number shows "Not configured", and the Copy button then copies that text
                 // as-is.
-                lblAccountNo.Text = string.IsNullOrWhiteSpace(data.VirtualAccountNumber) ? "Not configured" : data.VirtualAccountNumber!;
+                lblAccountNo.Text = string.IsNullOrWhiteSpace(data.VirtualAccountNumber) ? "Not configured" : data.VirtualAccountNumber;
                 lblAccountName.Text = data.VirtualAccountName ?? ("QuadeRen - " + data.CompanyName);
                 lblWalletBalance.Text = $"NGN {data.WalletBalance:N2}";
             }
@@ -298,7 +298,7 @@ public partial class PaymentSandboxControl : UserControl
                 narration = txtTransferNarration.Text.Trim(),
                 senderName = lblAccountName.Text,
                 receiverAccountNumber = txtTransferAccNo.Text.Trim(),
-                bankCode = bankCode,
+                bankCode,
                 transactionReference = "CPAY-TEST-" + DateTime.UtcNow.ToString("yyyyMMddHHmmss")
             };
 

@@ -12,7 +12,7 @@ public class PayrollPlugin : IToolPlugin
     /// <summary>
     /// The context argument is not used; each call returns a new control.
     /// </summary>
-    public UserControl GetView(object context)
+    public UserControl GetView(object? context)
     {
         return new PayrollControl();
     }

@@ -417,9 +417,9 @@ namespace PririRo.Tools
                 }
 
                 // Each value comes from the server response, not the form.
-                txtAuditLog.Text += $"[REPORT DISPATCHED]\nRecipient: {response?.Recipient}\nSent At (UTC): {response?.SentAtUtc:yyyy-MM-dd HH:mm:ss}\n\n" +
+                txtAuditLog.Text += $"[REPORT DISPATCHED]\nRecipient: {response.Recipient}\nSent At (UTC): {response.SentAtUtc:yyyy-MM-dd HH:mm:ss}\n\n" +
                                     $"================================================================================\n" +
-                                    $"{response?.ReportContentPreview}\n";
+                                    $"{response.ReportContentPreview}\n";
 
                 MessageBox.Show($"Settlement and transaction audit report dispatched to {recipient}!", "Report Dispatched", MessageBoxButton.OK, MessageBoxImage.Information);
             }

@@ -180,7 +180,7 @@ namespace PririRo
                 string endpoint = AppConfig.ApiUrl.TrimEnd('/') + "/api/auth/2fa/verify";
                 // The token comes from the last login that required two factors. It stays an empty
                 // string if no such login happened.
-                var req = new { tempSessionToken = _tempSessionToken, code = code };
+                var req = new { tempSessionToken = _tempSessionToken, code };
                 var payload = new StringContent(JsonSerializer.Serialize(req), Encoding.UTF8, "application/json");
 
                 var response = await client.PostAsync(endpoint, payload);
@@ -271,7 +271,7 @@ namespace PririRo
             {
                 using var client = new HttpClient();
                 string endpoint = AppConfig.ApiUrl.TrimEnd('/') + "/api/auth/forgot-password";
-                var reqPayload = new { identifier = identifier };
+                var reqPayload = new { identifier };
                 var payload = new StringContent(JsonSerializer.Serialize(reqPayload), Encoding.UTF8, "application/json");
 
                 var response = await client.PostAsync(endpoint, payload);
@@ -344,7 +344,7 @@ namespace PririRo
             {
                 using var client = new HttpClient();
                 string endpoint = AppConfig.ApiUrl.TrimEnd('/') + "/api/auth/reset-password";
-                var reqPayload = new { identifier = identifier, code = code, newPassword = newPass };
+                var reqPayload = new { identifier, code, newPassword = newPass };
                 var payload = new StringContent(JsonSerializer.Serialize(reqPayload), Encoding.UTF8, "application/json");
 
                 var response = await client.PostAsync(endpoint, payload);
