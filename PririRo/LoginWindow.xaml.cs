@@ -113,10 +113,10 @@ namespace PririRo
                         // text in place.
                         try
                         {
-                            var errNode = JsonSerializer.Deserialize<ErrorResponseDto>(errorJson, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-                            if (errNode != null && !string.IsNullOrWhiteSpace(errNode.Message))
+                            var errorResponse = JsonSerializer.Deserialize<ErrorResponseDto>(errorJson, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+                            if (errorResponse != null && !string.IsNullOrWhiteSpace(errorResponse.Message))
                             {
-                                errorMsg = errNode.Message;
+                                errorMsg = errorResponse.Message;
                             }
                         }
                         catch { }
