@@ -23,7 +23,6 @@ namespace PririRo
         private DispatcherTimer? _updateTimer;
         private CompanyProfileDto? _currentProfile;
         private bool _isTwoFactorEnabled = false;
-        private int? _editingEmployeeId = null;
         private EmployeeDto? _editingEmployee;
         private Action? _navigateToSupport;
         private readonly List<IToolPlugin> _loadedPlugins = new List<IToolPlugin>();
@@ -983,11 +982,9 @@ namespace PririRo
             {
                 // Switch to Add Staff tab
                 BtnTabAddStaff_Click(null!, null!);
-                // A non-null id switches the save button into update mode until ResetStaffForm
-                // sets it back to null.
-                _editingEmployeeId = emp.Id;
-                // Kept so that an update sends back the hire date and employment type the form
-                // does not show.
+                // A non-null row switches the save button into update mode until ResetStaffForm
+                // sets it back to null. It is kept whole so that an update sends back the hire
+                // date and employment type the form does not show.
                 _editingEmployee = emp;
 
                 // Update UI headers & badges
@@ -1041,7 +1038,7 @@ namespace PririRo
         {
             // ResetStaffForm clears the text inputs and edit state but leaves the department, job
             // title and bank selections as they were.
-            _editingEmployeeId = null;
+            _editingEmployee = null;
             txtStaffFormTitle.Text = "Add New Employee";
             badgeEditingMode.Visibility = Visibility.Collapsed;
             btnSaveStaff.Content = "Add Employee to Payroll";
@@ -1218,11 +1215,11 @@ namespace PririRo
             btnSaveStaff.IsEnabled = false;
             try
             {
-                if (_editingEmployeeId != null)
+                if (_editingEmployee != null)
                 {
                     // UPDATE EXISTING EMPLOYEE
-                    var upd = new { Id = _editingEmployeeId.Value, CompanyId = AppConfig.CompanyId, DepartmentId = deptId.Value, EmployeeNumber = number, FirstName = first, MiddleName = middle, LastName = last, Email = email, Phone = phone, JobTitle = gradeName, DateOfHire = _editingEmployee!.DateOfHire, EmploymentType = _editingEmployee.EmploymentType, BaseSalary = salary, BankName = !string.IsNullOrWhiteSpace(bankName) ? bankName : "Access Bank", BankAccountNumber = txtEmpAccount.Text.Trim() };
-                    await ApiClient.PutAsync<object>($"api/employees/{_editingEmployeeId.Value}", upd);
+                    var upd = new { Id = _editingEmployee.Id, CompanyId = AppConfig.CompanyId, DepartmentId = deptId.Value, EmployeeNumber = number, FirstName = first, MiddleName = middle, LastName = last, Email = email, Phone = phone, JobTitle = gradeName, DateOfHire = _editingEmployee.DateOfHire, EmploymentType = _editingEmployee.EmploymentType, BaseSalary = salary, BankName = !string.IsNullOrWhiteSpace(bankName) ? bankName : "Access Bank", BankAccountNumber = txtEmpAccount.Text.Trim() };
+                    await ApiClient.PutAsync<object>($"api/employees/{_editingEmployee.Id}", upd);
 
                     MessageBox.Show($"Employee '{first} {last}' details updated successfully!", "Employee Updated", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
