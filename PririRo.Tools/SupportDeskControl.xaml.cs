@@ -355,10 +355,11 @@ namespace PririRo.Tools
                 
                 var options = new JsonSerializerOptions { WriteIndented = true };
                 var rawJson = JsonSerializer.Serialize(result, options);
+                bool repaired = result != null && result.Success;
                 
                 txtDiagnosticLog.Text += $"[REPAIR COMPLETED]\n{rawJson}\n\n" +
                                          $"========================================\n" +
-                                         $"Status: {(result != null && result.Success ? "SUCCESSFULLY REPAIRED" : "FAILED")}\n" +
+                                         $"Status: {(repaired ? "SUCCESSFULLY REPAIRED" : "FAILED")}\n" +
                                          $"Bank Codes Fixed: {result?.BankCodesRepaired}\n" +
                                          $"Stuck Transactions Reconciled: {result?.StuckTransactionsReconciled}\n" +
                                          $"Summary: {result?.SummaryMessage}\n" +
@@ -367,7 +368,6 @@ namespace PririRo.Tools
                 // The header is reloaded so a resynced wallet balance shows. This runs before the
                 // dialog, whose title and icon follow the result's Success flag.
                 await LoadAccountSummaryAsync();
-                bool repaired = result != null && result.Success;
                 MessageBox.Show(result?.SummaryMessage ?? "No repair result was returned.", repaired ? "Auto-Repair Success" : "Auto-Repair Incomplete", MessageBoxButton.OK, repaired ? MessageBoxImage.Information : MessageBoxImage.Warning);
             }
             catch (Exception ex)
